@@ -399,7 +399,7 @@ namespace AutoMate.PluginsFactory.Runtime
       List<String> pluginsFilePath = new List<string>();
 
       foreach (var libName in libNames) {
-        pluginsFilePath.Add(dirPath + "\\" + libName + ".Runtime.dll");
+        pluginsFilePath.Add(Path.Combine(dirPath, libName + ".Runtime.dll"));
       }
       return pluginsFilePath.ToArray();
     }
