@@ -304,8 +304,7 @@ namespace AutoMate.PluginsFactory.Runtime
           if (_AutoMateVariableEngineIntf != null) Marshal.ReleaseComObject(_AutoMateVariableEngineIntf);
           _AutoMateVariableEngineIntf = null;
         } else {
-          IAM10VariableEngine avei = (IAM10VariableEngine)value;
-          _AutoMateVariableEngineIntf = avei;
+          _AutoMateVariableEngineIntf = (IAM10VariableEngine)value;
         }
         foreach (var runtime in AmRuntimes) {
           runtime.Value.AutoMateVariableEngineIntf = _AutoMateVariableEngineIntf;
@@ -320,8 +319,7 @@ namespace AutoMate.PluginsFactory.Runtime
           if (mCallback != null) Marshal.ReleaseComObject(mCallback);
           mCallback = null;
         } else {
-          IAM10ActionPluginCallback cb = (IAM10ActionPluginCallback)value;
-          mCallback = cb;
+          mCallback = (IAM10ActionPluginCallback)value;
         }
         foreach (var runtime in AmRuntimes) {
           runtime.Value.pCallback = mCallback;
@@ -518,8 +516,7 @@ namespace AutoMate.PluginsFactory.Runtime
     public void SetActiveActionLicenseIds(string actionLicenseIds) {
       ActiveActionLicenseIds.Clear();
       if (!String.IsNullOrWhiteSpace(actionLicenseIds)) {
-        foreach (var item in actionLicenseIds.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)) {
-          var actionLicenseId = item;
+        foreach (var actionLicenseId in actionLicenseIds.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)) {
           if (!ActiveActionLicenseIds.ContainsKey(actionLicenseId))
             ActiveActionLicenseIds.Add(actionLicenseId, true);
         }
@@ -538,8 +535,7 @@ namespace AutoMate.PluginsFactory.Runtime
       get {
         var list = new List<string>();
         foreach (var kv in ActionLicenseIdMap) {
-          var isActive = IsActionActive(kv.Key);
-          if (!isActive) {
+          if (!IsActionActive(kv.Key)) {
             list.Add(kv.Value);
           }
         }
