@@ -61,7 +61,7 @@ namespace AutoMate.PluginsFactory.Runtime
       get { return _AutoMateVariableEngineIntf; }
     }
 
-    string _ActionTag = String.Empty;
+    string _ActionTags = String.Empty;
     string _Copyright = String.Empty;
     string _Group = String.Empty;
     string _IfActivities = String.Empty;
@@ -90,7 +90,7 @@ namespace AutoMate.PluginsFactory.Runtime
     }
 
     public string ActionTags {
-      get { return _ActionTag; }
+      get { return _ActionTags; }
     }
 
     public string Copyright {
@@ -243,9 +243,9 @@ namespace AutoMate.PluginsFactory.Runtime
             LegacyAML = LegacyAML.Replace("AMSETDATEANDTIME", "AMCOMPUTER ACTIVITY=\"system_time\"");
             return LegacyAML;
           }
-          AmRuntime amr2 = FindAmRuntime(param.ActionTag);
-          if (amr2 != null) {
-            upgradedAML = amr2.UpgradeAML(LegacyAML, VersionMajor, VersionMinor, VersionRelease, UpgradeCallback);
+          AmRuntime amr = FindAmRuntime(param.ActionTag);
+          if (amr != null) {
+            upgradedAML = amr.UpgradeAML(LegacyAML, VersionMajor, VersionMinor, VersionRelease, UpgradeCallback);
             if (!string.IsNullOrWhiteSpace(upgradedAML))
               return upgradedAML;
           }
@@ -437,7 +437,7 @@ namespace AutoMate.PluginsFactory.Runtime
         NameList.Add(amr.Name);
         PluginDescriptionList.Add(amr.PluginDescription);
       }
-      _ActionTag = string.Join(",", ActionTagList);
+      _ActionTags = string.Join(",", ActionTagList);
       _Copyright = string.Join(",", CopyrightList);
       _Group = string.Join(",", GroupList);
       _IfActivities = string.Join(",", IfActivitiesList);
@@ -450,16 +450,16 @@ namespace AutoMate.PluginsFactory.Runtime
 
     private void LoadRuntimeLibrary(String path) {
       Assembly assembly = null;
-      Type[] ast_types = null;
+      Type[] exportedTypes = null;
       try {
         assembly = Assembly.LoadFile(path);
-        ast_types = assembly.GetExportedTypes();
+        exportedTypes = assembly.GetExportedTypes();
       } catch (Exception ex) {
         Debug.WriteLine("RUNTIME FACTORY: Cannot load \"" + path + "\": " + ex.Message);
         return;
       }
 
-      foreach (Type type in ast_types) {
+      foreach (Type type in exportedTypes) {
         if (!type.IsSubclassOf(typeof(AmRuntime))) {
           continue;
         } else
