@@ -389,8 +389,8 @@ namespace AutoMate.PluginsFactory.Runtime
       foreach (string file in plugins) {
         LoadRuntimeLibrary(file);
       }
-      System.Diagnostics.Debug.WriteLine("RUNTIME FACTORY: Total plugins : " + plugins.Length);
-      System.Diagnostics.Debug.WriteLine("RUNTIME FACTORY: Total intialize plugins : " + AmRuntimes.Count.ToString());
+      Debug.WriteLine("RUNTIME FACTORY: Total plugins : " + plugins.Length);
+      Debug.WriteLine("RUNTIME FACTORY: Total intialize plugins : " + AmRuntimes.Count.ToString());
     }
 
     private string[] GetFiles() {
@@ -482,7 +482,7 @@ namespace AutoMate.PluginsFactory.Runtime
                 }
               }
             }
-          } catch (System.Reflection.TargetInvocationException) {
+          } catch (TargetInvocationException) {
             Debug.WriteLine("RUNTIME FACTORY: Initialize for " + path + " failed with exception System.Reflection.TargetInvocationException");
           } catch (Exception e) {
             Debug.WriteLine("RUNTIME FACTORY: Initialize for " + path + " failed with exception " + e.Message);
